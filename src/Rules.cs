@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -206,6 +207,96 @@ namespace MelnoZo
             if (string.Equals(full.TrimEnd('\\'), sourceDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             { error = "Ziel ist der Quellordner selbst."; return null; }
             return full;
+        }
+    }
+
+    public enum RuleAction { Verschieben, Papierkorb }
+
+    // Gespeicherte Einstellungen: Ordner, Regeln und Optionen (XML in %LOCALAPPDATA%\MelnoZo).
+    public class Settings
+    {
+        public string Folder = "";
+        public List<Rule> Rules = new List<Rule>();
+        public bool AutoRun;
+        public bool MinimizeToTray;
+        public int MinAgeSeconds = 5;
+
+        public static string DefaultPath
+        {
+            get
+            {
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "MelnoZo", "einstellungen.xml");
+            }
+        }
+
+        // Keine Datei = erster Start: Downloads-Ordner und die Standardregeln (ausgeschaltet).
+        public static Settings Load(string path)
+        {
+            if (!File.Exists(path)) return new Settings { Folder = Known.Downloads(), Rules = DefaultRules() };
+            var inv = CultureInfo.InvariantCulture;
+            XElement root = XDocument.Load(path).Root;
+            var s = new Settings
+            {
+                Folder = (string)root.Element("Folder") ?? "",
+                AutoRun = (bool?)root.Element("AutoRun") ?? false,
+                MinimizeToTray = (bool?)root.Element("MinimizeToTray") ?? false,
+                MinAgeSeconds = (int?)root.Element("MinAgeSeconds") ?? 5,
+            };
+            foreach (XElement e in root.Elements("Rule"))
+            {
+                s.Rules.Add(new Rule
+                {
+                    Name = (string)e.Element("Name") ?? "",
+                    Enabled = (bool?)e.Element("Enabled") ?? false,
+                    Extensions = (string)e.Element("Extensions") ?? "",
+                    NamePattern = (string)e.Element("NamePattern") ?? "",
+                    MinSizeMB = double.Parse((string)e.Element("MinSizeMB") ?? "0", inv),
+                    MaxSizeMB = double.Parse((string)e.Element("MaxSizeMB") ?? "0", inv),
+                    OlderThanDays = (int?)e.Element("OlderThanDays") ?? 0,
+                    UseCreated = (bool?)e.Element("UseCreated") ?? false,
+                    Action = (RuleAction)Enum.Parse(typeof(RuleAction), (string)e.Element("Action") ?? "Verschieben"),
+                    Target = (string)e.Element("Target") ?? "",
+                });
+            }
+            return s;
+        }
+
+        public void Save(string path)
+        {
+            var inv = CultureInfo.InvariantCulture;
+            var root = new XElement("Settings",
+                new XElement("Folder", Folder ?? ""),
+                new XElement("AutoRun", AutoRun),
+                new XElement("MinimizeToTray", MinimizeToTray),
+                new XElement("MinAgeSeconds", MinAgeSeconds));
+            foreach (Rule r in Rules)
+                root.Add(new XElement("Rule",
+                    new XElement("Name", r.Name ?? ""),
+                    new XElement("Enabled", r.Enabled),
+                    new XElement("Extensions", r.Extensions ?? ""),
+                    new XElement("NamePattern", r.NamePattern ?? ""),
+                    new XElement("MinSizeMB", r.MinSizeMB.ToString("R", inv)),
+                    new XElement("MaxSizeMB", r.MaxSizeMB.ToString("R", inv)),
+                    new XElement("OlderThanDays", r.OlderThanDays),
+                    new XElement("UseCreated", r.UseCreated),
+                    new XElement("Action", r.Action.ToString()),
+                    new XElement("Target", r.Target ?? "")));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            new XDocument(root).Save(path);
+        }
+
+        // Mitgelieferte Regeln, alle ausgeschaltet.
+        public static List<Rule> DefaultRules()
+        {
+            return new List<Rule>
+            {
+                new Rule { Name = "Bilder", Extensions = "jpg, jpeg, png, gif, bmp, webp, heic", Target = "Sortiert\\Bilder" },
+                new Rule { Name = "Dokumente", Extensions = "pdf, doc, docx, odt, txt, rtf, xls, xlsx, ods, ppt, pptx", Target = "Sortiert\\Dokumente" },
+                new Rule { Name = "Archive", Extensions = "zip, rar, 7z, tar, gz", Target = "Sortiert\\Archive" },
+                new Rule { Name = "Installationsprogramme", Extensions = "exe, msi", Target = "Sortiert\\Installationsprogramme" },
+                new Rule { Name = "Audio und Video", Extensions = "mp3, wav, flac, mp4, mkv, avi, mov", Target = "Sortiert\\Medien" },
+            };
         }
     }
 }
