@@ -182,4 +182,61 @@ namespace MelnoZo
         public bool Possible;
         public string Reason;
     }
+
+    // Rückgängig aus einem Protokoll: OK-Zeilen in umgekehrter Reihenfolge zurückverschieben, nie überschreiben.
+    public static class Undoer
+    {
+        public static List<UndoStep> Preview(string logPath)
+        {
+            var lines = new List<string>();
+            // Ein Protokoll der laufenden Überwachung ist noch zum Schreiben geöffnet.
+            using (var fs = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var sr = new StreamReader(fs, Encoding.UTF8))
+            {
+                string line;
+                while ((line = sr.ReadLine()) != null) lines.Add(line);
+            }
+            if (lines.Count == 0 || !lines[0].StartsWith("#DWLOG1"))
+                throw new InvalidDataException("Die Datei ist kein Protokoll des Ordnungshüters.");
+
+            var steps = new List<UndoStep>();
+            foreach (string line in lines.Skip(1))
+            {
+                string[] f = line.Split('\t');
+                if (f.Length < 4 || f[0] != "OK") continue;
+                var st = new UndoStep { State = f[0], OldPath = LogCodec.Dec(f[1]), NewPath = LogCodec.Dec(f[2]), Action = f[3] };
+                if (st.Action != "M") st.Reason = "Papierkorb: bitte dort wiederherstellen";
+                else if (!File.Exists(st.NewPath)) st.Reason = "Datei liegt nicht mehr am neuen Ort";
+                else if (File.Exists(st.OldPath) || Directory.Exists(st.OldPath)) st.Reason = "Alter Name ist schon belegt";
+                else st.Possible = true;
+                steps.Add(st);
+            }
+            steps.Reverse();
+            return steps;
+        }
+
+        public static List<ApplyResult> Undo(string logPath)
+        {
+            var results = new List<ApplyResult>();
+            foreach (UndoStep st in Preview(logPath))
+            {
+                var r = new ApplyResult { Source = st.NewPath, Target = st.OldPath, Action = st.Action == "R" ? RuleAction.Papierkorb : RuleAction.Verschieben };
+                try
+                {
+                    // erneut prüfen: ein früherer Schritt kann den alten Namen inzwischen belegt haben
+                    if (!st.Possible) r.Error = st.Reason;
+                    else if (File.Exists(st.OldPath) || Directory.Exists(st.OldPath)) r.Error = "Alter Name ist schon belegt";
+                    else
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(st.OldPath));
+                        File.Move(st.NewPath, st.OldPath);
+                        r.Ok = true;
+                    }
+                }
+                catch (Exception ex) { r.Error = ex.Message; }
+                results.Add(r);
+            }
+            return results;
+        }
+    }
 }

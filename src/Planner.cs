@@ -45,6 +45,17 @@ namespace MelnoZo
         public int ReadyCount { get { return Items.Count(i => i.Ready); } }
     }
 
+    // Eine Zeile Zusammenfassung für Statuskarte und --probelauf.
+    public static class Summary
+    {
+        public static string Text(PlanResult r)
+        {
+            int skipped = r.Items.Count(i => !i.Ready);
+            return r.Considered + " Datei(en) geprüft: " + r.ReadyCount + " bereit, " + skipped + " übersprungen, "
+                + r.NoRule + " ohne passende Regel, " + r.Ignored + " ignoriert.";
+        }
+    }
+
     // Angebrochene Downloads: typische Browser-Endungen (.crdownload …).
     public static class Unfinished
     {
