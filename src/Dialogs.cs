@@ -62,7 +62,8 @@ namespace MelnoZo
             MinimumSize = new Size(520, 320);
 
             Label lblIntro = new Label { Text = intro, Dock = DockStyle.Top, Height = 48, Padding = new Padding(12, 10, 12, 0), BackColor = Color.Transparent };
-            ListView list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, AccessibleName = title };
+            ListView list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, AccessibleName = title,
+                                           BorderStyle = BorderStyle.FixedSingle };
             for (int i = 0; i < columns.Length; i++)
                 list.Columns.Add(columns[i], i < widths.Length ? widths[i] : 150);
             foreach (string[] row in rows)
