@@ -23,7 +23,7 @@ namespace MelnoZo
             // Ein TextBox zeigt nur \r\n als Zeilenumbruch: "\n" vereinheitlichen.
             TextBox body = new TextBox { Multiline = true, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill, WordWrap = true,
                                          ScrollBars = ScrollBars.Vertical, AccessibleName = title, AccessibleDescription = "Nur Lesen. Strg+C zum Kopieren.",
-                                         Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n") };
+                                         Text = text.Replace("\r\n", "\n").Replace("\n", "\r\n") };
             Theme.DarkReadonly(body);
             host.Controls.Add(body);
 
@@ -65,7 +65,7 @@ namespace MelnoZo
             ListView list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, AccessibleName = title,
                                            BorderStyle = BorderStyle.FixedSingle };
             for (int i = 0; i < columns.Length; i++)
-                list.Columns.Add(columns[i], i < widths.Length ? widths[i] : 150);
+                list.Columns.Add(columns[i], widths[i]);
             foreach (string[] row in rows)
             {
                 var it = new ListViewItem(row);
@@ -122,7 +122,7 @@ namespace MelnoZo
         public RuleDialog(Rule rule, string baseFolder)
         {
             // Kopie bearbeiten; eine neue Regel beginnt ausgeschaltet
-            this.rule = rule != null ? rule.Clone() : new Rule { Enabled = false };
+            this.rule = rule != null ? rule.Clone() : new Rule();
             this.baseFolder = baseFolder;
             Text = rule == null ? "Neue Regel" : "Regel bearbeiten";
             Font = Theme.Body;

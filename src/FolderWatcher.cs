@@ -33,9 +33,9 @@ namespace MelnoZo
 
         public FolderWatcher(string folder, int waitSeconds)
         {
-            if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
+            if (!Directory.Exists(folder))
                 throw new DirectoryNotFoundException("Der Ordner existiert nicht: " + folder);
-            wait = TimeSpan.FromSeconds(Math.Max(1, waitSeconds));
+            wait = TimeSpan.FromSeconds(waitSeconds);
 
             // Nur Dateien direkt im Ordner, keine Unterordner.
             fsw = new FileSystemWatcher(Path.GetFullPath(folder));

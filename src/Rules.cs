@@ -238,25 +238,25 @@ namespace MelnoZo
             XElement root = XDocument.Load(path).Root;
             var s = new Settings
             {
-                Folder = (string)root.Element("Folder") ?? "",
-                AutoRun = (bool?)root.Element("AutoRun") ?? false,
-                MinimizeToTray = (bool?)root.Element("MinimizeToTray") ?? false,
-                MinAgeSeconds = (int?)root.Element("MinAgeSeconds") ?? 5,
+                Folder = (string)root.Element("Folder"),
+                AutoRun = (bool)root.Element("AutoRun"),
+                MinimizeToTray = (bool)root.Element("MinimizeToTray"),
+                MinAgeSeconds = (int)root.Element("MinAgeSeconds"),
             };
             foreach (XElement e in root.Elements("Rule"))
             {
                 s.Rules.Add(new Rule
                 {
-                    Name = (string)e.Element("Name") ?? "",
-                    Enabled = (bool?)e.Element("Enabled") ?? false,
-                    Extensions = (string)e.Element("Extensions") ?? "",
-                    NamePattern = (string)e.Element("NamePattern") ?? "",
-                    MinSizeMB = double.Parse((string)e.Element("MinSizeMB") ?? "0", inv),
-                    MaxSizeMB = double.Parse((string)e.Element("MaxSizeMB") ?? "0", inv),
-                    OlderThanDays = (int?)e.Element("OlderThanDays") ?? 0,
-                    UseCreated = (bool?)e.Element("UseCreated") ?? false,
-                    Action = (RuleAction)Enum.Parse(typeof(RuleAction), (string)e.Element("Action") ?? "Verschieben"),
-                    Target = (string)e.Element("Target") ?? "",
+                    Name = (string)e.Element("Name"),
+                    Enabled = (bool)e.Element("Enabled"),
+                    Extensions = (string)e.Element("Extensions"),
+                    NamePattern = (string)e.Element("NamePattern"),
+                    MinSizeMB = double.Parse((string)e.Element("MinSizeMB"), inv),
+                    MaxSizeMB = double.Parse((string)e.Element("MaxSizeMB"), inv),
+                    OlderThanDays = (int)e.Element("OlderThanDays"),
+                    UseCreated = (bool)e.Element("UseCreated"),
+                    Action = (RuleAction)Enum.Parse(typeof(RuleAction), (string)e.Element("Action")),
+                    Target = (string)e.Element("Target"),
                 });
             }
             return s;
@@ -266,22 +266,22 @@ namespace MelnoZo
         {
             var inv = CultureInfo.InvariantCulture;
             var root = new XElement("Settings",
-                new XElement("Folder", Folder ?? ""),
+                new XElement("Folder", Folder),
                 new XElement("AutoRun", AutoRun),
                 new XElement("MinimizeToTray", MinimizeToTray),
                 new XElement("MinAgeSeconds", MinAgeSeconds));
             foreach (Rule r in Rules)
                 root.Add(new XElement("Rule",
-                    new XElement("Name", r.Name ?? ""),
+                    new XElement("Name", r.Name),
                     new XElement("Enabled", r.Enabled),
-                    new XElement("Extensions", r.Extensions ?? ""),
-                    new XElement("NamePattern", r.NamePattern ?? ""),
+                    new XElement("Extensions", r.Extensions),
+                    new XElement("NamePattern", r.NamePattern),
                     new XElement("MinSizeMB", r.MinSizeMB.ToString("R", inv)),
                     new XElement("MaxSizeMB", r.MaxSizeMB.ToString("R", inv)),
                     new XElement("OlderThanDays", r.OlderThanDays),
                     new XElement("UseCreated", r.UseCreated),
                     new XElement("Action", r.Action.ToString()),
-                    new XElement("Target", r.Target ?? "")));
+                    new XElement("Target", r.Target)));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             new XDocument(root).Save(path);
         }

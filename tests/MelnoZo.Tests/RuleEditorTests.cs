@@ -21,13 +21,13 @@ namespace MelnoZo.Tests
 
         [Theory]
         [MemberData(nameof(Refused))]
-        public void Validate_refuses_rule(Rule rule, string message)
+        public void ValidateRefusesRule(Rule rule, string message)
         {
             Assert.Contains(message, rule.Validate());
         }
 
         [Fact]
-        public void Validate_accepts_rule_with_condition_and_target()
+        public void ValidateAcceptsRuleWithConditionAndTarget()
         {
             Assert.Null(new Rule { Name = "PDF", Extensions = "pdf", MaxSizeMB = 2.5, Target = "Sortiert\\PDF" }.Validate());
         }
@@ -39,7 +39,7 @@ namespace MelnoZo.Tests
         [InlineData("", "Scan*.pdf", "Scan_0042.pdf", true)]    // Wildcard: ganzer Name
         [InlineData("", "Scan*.pdf", "AltScan_0042.pdf", false)]
         [InlineData("", "Angebot; rechnung", "2024-Rechnung-Telekom.pdf", true)]   // ohne Wildcard: Teilstring
-        public void Matcher_applies_extensions_and_name_patterns(string extensions, string patterns, string fileName, bool expected)
+        public void MatcherAppliesExtensionsAndNamePatterns(string extensions, string patterns, string fileName, bool expected)
         {
             var rule = new Rule { Name = "R", Extensions = extensions, NamePattern = patterns, Target = "Sortiert" };
             var file = new FileMeta { Name = fileName, FullPath = fileName, Length = 1000, Modified = DateTime.Now, Created = DateTime.Now };
@@ -47,7 +47,7 @@ namespace MelnoZo.Tests
         }
 
         [Fact]
-        public void Resolve_fills_placeholders_below_base_folder()
+        public void ResolveFillsPlaceholdersBelowBaseFolder()
         {
             // Unter Mono wandelt erst MONO_IOMAP=all die \ im Ziel in Ordnertrenner um.
             string baseFolder = Path.Combine(Path.GetTempPath(), "melnozo-regeln");
