@@ -1488,9 +1488,12 @@ namespace MelnoZo
                 if (lastPlan == null) lastPlan = new PlanResult();
                 lastPlan.Items.RemoveAll(x => string.Equals(x.Source, pi.Source, StringComparison.OrdinalIgnoreCase));
                 lastPlan.Items.Add(pi);
-                // The new row is added at the bottom and checked under suppress, so a later run
-                // picks it up without the user marking it.
+                // The file's old row goes; the new row is added at the bottom and checked under
+                // suppress, so a later run picks it up once without the user marking it.
                 suppress = true;
+                foreach (ListViewItem old in lvPlan.Items.Cast<ListViewItem>().Where(i => i.Tag is PlanItem &&
+                         string.Equals(((PlanItem)i.Tag).Source, pi.Source, StringComparison.OrdinalIgnoreCase)).ToList())
+                    lvPlan.Items.Remove(old);
                 AddPlanRow(pi);
                 lvPlan.Items[lvPlan.Items.Count - 1].Checked = true;
                 suppress = false;

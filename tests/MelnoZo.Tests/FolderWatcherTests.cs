@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace MelnoZo.Tests
@@ -78,6 +81,32 @@ namespace MelnoZo.Tests
             w.Enqueue(f);
             Assert.True(got.WaitOne(8000), "keine zweite Meldung");
             lock (ready) Assert.Equal(new[] { f, f }, ready);
+        }
+
+        [Fact]
+        public void RepeatedReadyFileStaysOneCheckedRowInNoteMode()
+        {
+            // Das Fenster im Modus "nur vormerken": die zweite Meldung derselben Datei ersetzt ihre Zeile.
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            using (var form = new MainForm())
+            {
+                typeof(MainForm).GetField("watcher", flags).SetValue(form, w);
+                var st = (Settings)typeof(MainForm).GetField("st", flags).GetValue(form);
+                st.Folder = dir;
+                st.Rules = new List<Rule> { new Rule { Name = "PDF", Enabled = true, Extensions = "pdf", Target = "Sortiert" } };
+                string f = Path.Combine(dir, "d.pdf");
+                MethodInfo onReady = typeof(MainForm).GetMethod("OnReady", flags);
+                foreach (string content in new[] { "x", "xy" })
+                {
+                    File.WriteAllText(f, content);
+                    File.SetLastWriteTime(f, DateTime.Now.AddHours(-1));
+                    onReady.Invoke(form, new object[] { f });
+                }
+                var rows = (ListView)typeof(MainForm).GetField("lvPlan", flags).GetValue(form);
+                ListViewItem row = Assert.Single(rows.Items.Cast<ListViewItem>());
+                Assert.True(row.Checked);
+                Assert.Equal(2, ((PlanItem)row.Tag).Length);
+            }
         }
     }
 }
