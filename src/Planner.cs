@@ -132,16 +132,16 @@ namespace MelnoZo
             }
             var meta = new FileMeta { Name = fi.Name, FullPath = fi.FullName, Length = fi.Length,
                 Modified = fi.LastWriteTime, Created = fi.CreationTime };
-            var sys = new PlanItem { Source = fi.FullName, Name = fi.Name, Length = fi.Length, Modified = fi.LastWriteTime };
+            var item = new PlanItem { Source = fi.FullName, Name = fi.Name, Length = fi.Length, Modified = fi.LastWriteTime };
 
             var rule = active.FirstOrDefault(r => Matcher.Matches(r, meta, now));
 
             // angebrochener Download hat immer Vorrang — egal welche Regel passt
             if (Unfinished.IsUnfinishedName(fi.Name))
             {
-                sys.Reason = "Download noch nicht fertig (." + Matcher.ExtOf(fi.Name) + ")";
-                sys.RuleName = rule == null ? "" : rule.Name;
-                return sys;
+                item.Reason = "Download noch nicht fertig (." + Matcher.ExtOf(fi.Name) + ")";
+                item.RuleName = rule == null ? "" : rule.Name;
+                return item;
             }
 
             if (rule == null)                 // keine passende Regel → Datei in Ruhe lassen
@@ -150,31 +150,31 @@ namespace MelnoZo
                 return null;
             }
 
-            sys.RuleName = rule.Name;
-            sys.Action = rule.Action;
+            item.RuleName = rule.Name;
+            item.Action = rule.Action;
 
             if ((now - fi.LastWriteTime).TotalSeconds < o.MinAgeSeconds)
-            { sys.Reason = "Datei ist zu neu (wurde vor weniger als " + o.MinAgeSeconds + " s geändert)"; return sys; }
+            { item.Reason = "Datei ist zu neu (wurde vor weniger als " + o.MinAgeSeconds + " s geändert)"; return item; }
             if (IsLocked(fi.FullName))
-            { sys.Reason = "Datei ist gesperrt oder wird noch von einem Programm verwendet"; return sys; }
+            { item.Reason = "Datei ist gesperrt oder wird noch von einem Programm verwendet"; return item; }
 
             if (rule.Action == RuleAction.Papierkorb)
             {
-                sys.Ready = true;
-                sys.Target = "(Papierkorb)";
-                return sys;
+                item.Ready = true;
+                item.Target = "(Papierkorb)";
+                return item;
             }
 
             string targetDir = TargetResolver.Resolve(rule, src, meta, out string terr);
-            if (targetDir == null) { sys.Reason = terr; return sys; }
+            if (targetDir == null) { item.Reason = terr; return item; }
 
             string finalPath = UniqueTarget(targetDir, fi.Name, taken);
-            if (finalPath == null) { sys.Reason = "Kein freier Zielname gefunden"; return sys; }
+            if (finalPath == null) { item.Reason = "Kein freier Zielname gefunden"; return item; }
             taken.Add(finalPath);
-            sys.Target = finalPath;
-            sys.Ready = true;
-            sys.Renamed = !string.Equals(finalPath, Path.Combine(targetDir, fi.Name), StringComparison.OrdinalIgnoreCase);
-            return sys;
+            item.Target = finalPath;
+            item.Ready = true;
+            item.Renamed = !string.Equals(finalPath, Path.Combine(targetDir, fi.Name), StringComparison.OrdinalIgnoreCase);
+            return item;
         }
 
         // Freier Zielname: "Name (2).ext" … Vorhandenes und im Takt Reserviertes (taken) überspringen.
