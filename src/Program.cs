@@ -6,6 +6,7 @@
  * texts and the version string that both paths print.
  */
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -68,7 +69,7 @@ namespace MelnoZo
                         foreach (string w in r.Warnings) Out("HINWEIS | " + w);
                         // Warns only when the preview used just the enabled rules and none is
                         // enabled, since then no file can be ready.
-                        if (!opt.ForceAllRules && System.Linq.Enumerable.Any(s.Rules, delegate(Rule x) { return x.Enabled; }) == false)
+                        if (!opt.ForceAllRules && !s.Rules.Any(x => x.Enabled))
                             Out("HINWEIS | Es ist keine Regel eingeschaltet. Mit --alle-regeln sehen Sie die Vorschau aller Regeln.");
                         Out(Summary.Text(r));
                         return 0;
